@@ -154,9 +154,9 @@ namespace Microsoft.Web.WebView2.Core
                     {
                         var e = new CoreWebView2NavigationStartingEventArgs { Uri = Text(values, "request", "url") };
                         NavigationStarting?.Invoke(this, e);
-                        if (e.Cancel) cancelled = network;
-                        if (e.Cancel) _ = Send("Fetch.failRequest", new { requestId = request, errorReason = "Aborted" });
-                        else _ = Send("Fetch.continueRequest", new { requestId = request });
+                        if (!e.Cancel) { _ = Send("Fetch.continueRequest", new { requestId = request }); return; }
+                        cancelled = network;
+                        _ = Send("Fetch.failRequest", new { requestId = request, errorReason = "Aborted" });
                     });
                     break;
                 case "Network.requestWillBeSent":
