@@ -27,7 +27,7 @@ internal static class SelfTest
     {
         // The folder is created before the try block because both the pass and the fail paths
         // write the result file into it.
-        string fixtures = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test-results"); Directory.CreateDirectory(fixtures);
+        string results = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test-results"); Directory.CreateDirectory(results);
         try {
             // More than six bytes means the stream holds at least the fixed-size header of an ICO
             // file.
@@ -62,7 +62,7 @@ internal static class SelfTest
             var offline = new DispatchOrder { Id = "2", Status = "pending" };
             state.Reconcile(new List<DispatchOrder> { offline });
             Check(state.Queue.Count == 1, "offline pending arrives on recovery");
-            string file = Path.Combine(fixtures, "self-test-seen.json"); state.Save(file);
+            string file = Path.Combine(results, "self-test-seen.json"); state.Save(file);
             var reloaded = new NoticeState(); reloaded.Load(file);
             // The reload shows that only displayed ids persist: bob's order was queued but never
             // shown.
@@ -82,15 +82,15 @@ internal static class SelfTest
                 popup.Show(); Application.DoEvents(); Check(popup.Visible, "native popup display");
                 // The screenshot is taken after DoEvents so the popup has been laid out and
                 // painted.
-                using (var image = new Bitmap(popup.Width, popup.Height)) { popup.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size)); image.Save(Path.Combine(fixtures, "self-test-popup.png")); }
+                using (var image = new Bitmap(popup.Width, popup.Height)) { popup.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size)); image.Save(Path.Combine(results, "self-test-popup.png")); }
                 popup.Close();
             }
-            checks.Add("RESULT PASS (" + checks.Count + " checks)"); File.WriteAllLines(Path.Combine(fixtures, "self-test-result.txt"), checks.ToArray(), System.Text.Encoding.UTF8);
+            checks.Add("RESULT PASS (" + checks.Count + " checks)"); File.WriteAllLines(Path.Combine(results, "self-test-result.txt"), checks.ToArray(), System.Text.Encoding.UTF8);
             return 0;
         } catch (Exception exception) {
             // The exception text, including its message naming the failed check, is written into
             // the result file.
-            checks.Add("RESULT FAIL " + exception); File.WriteAllLines(Path.Combine(fixtures, "self-test-result.txt"), checks.ToArray(), System.Text.Encoding.UTF8);
+            checks.Add("RESULT FAIL " + exception); File.WriteAllLines(Path.Combine(results, "self-test-result.txt"), checks.ToArray(), System.Text.Encoding.UTF8);
             return 1;
         }
     }
