@@ -140,7 +140,7 @@ internal sealed class DispatchApp : Form
                     navFailures++;
                     SetStatus("连接失败 · 每10秒自动重试");
                     // In a smoke run a failed load still writes its result and exits with code 1.
-                    if (smoke) { await Smoke(false); return; }
+                    if (smoke) await Smoke(false);
                     return;
                 }
                 navFailures = 0;
@@ -244,9 +244,9 @@ internal sealed class DispatchApp : Form
         {
             if (development)
             {
-                var handled = new List<string>();
-                foreach (var order in pending) handled.Add(order.Id);
-                TestLog("bridge username=" + username + " pending=" + String.Join(",", handled.ToArray()));
+                var ids = new List<string>();
+                foreach (var order in pending) ids.Add(order.Id);
+                TestLog("bridge username=" + username + " pending=" + String.Join(",", ids));
             }
             // When the account changes, the open popup belongs to the old account and is closed.
             if (state.Switch(username, name) && popup != null) popup.Close();
