@@ -46,9 +46,9 @@ internal sealed class NoticeState
         if (message == null || DispatchOrder.Str(message, "type") != "dispatch-notices") return false;
         username = DispatchOrder.Str(message, "username"); name = DispatchOrder.Str(message, "name");
         object list;
-        if (message.TryGetValue("orders", out list) && list is object[])
+        if (message.TryGetValue("orders", out list) && list is object[] items)
         {
-            foreach (object item in (object[])list)
+            foreach (object item in items)
             {
                 var values = item as IDictionary<string, object>;
                 if (values == null || DispatchOrder.Str(values, "status") != "pending") continue;
